@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using Windows.Devices.SerialCommunication;
 using Windows.Foundation;
 
 internal static partial class LocalAccess

@@ -18,8 +18,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using Windows.Devices.WiFiDirect;
-using Windows.Networking.Sockets;
-using Windows.Security.Cryptography.Certificates;
 
 internal static partial class LocalAccess
 {

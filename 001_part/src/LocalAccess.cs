@@ -18,14 +18,6 @@ using Windows.Networking.Connectivity;
 
 internal static partial class LocalAccess {
   const string RulePrefix = "Print Studio Pro - Recepcion local ";
-  static WiFiDirectAdvertisementPublisher publisher;
-  static WiFiDirectConnectionListener listener;
-  static FirewallGuard guard;
-  static bool ownerOpen;
-  static readonly object Gate = new object();
-  static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
-  static readonly List<WiFiDirectDevice> peers = new List<WiFiDirectDevice>();
-  static string state = "idle", error = "", phase = "";
   /// <summary>
   /// The match is a case-insensitive substring search on the adapter description, not on its type
   /// or name.
