@@ -4,7 +4,6 @@
  * folders, the registry and the stand-ins' state.
  */
 using System.Diagnostics;
-using System.Text.Json;
 
 static class Programs {
   public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));

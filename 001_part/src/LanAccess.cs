@@ -84,7 +84,7 @@ internal static class LanAccess
     }
     private static dynamic Policy()
     {
-        return Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FwPolicy2"));
+        return Microsoft.VisualBasic.Interaction.CreateObject("HNetCfg.FwPolicy2");
     }
     private static void Enabled(dynamic policy)
     {
@@ -128,7 +128,7 @@ internal static class LanAccess
             // The elevated side repeats validation instead of relying on Run's check.
             var data = reader.ReadLine(); var target = Validate(data);
             Enabled(policy);
-            dynamic rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+            dynamic rule = Microsoft.VisualBasic.Interaction.CreateObject("HNetCfg.FWRule");
             rule.Name = name;
             rule.Description = "Editor privado HTTPS: una interfaz y direccion de esta PC, solo su subred. No modifica el router ni comparte Internet.";
             rule.Grouping = "Print Studio Pro - Editor privado LAN";
@@ -177,17 +177,17 @@ internal static class LanAccess
         var data = Console.ReadLine();
         Validate(data);
         var pipeName = "PrintStudioLan_" + Guid.NewGuid().ToString("N");
-        var access = new PipeSecurity();
+        var access = Environment.OSVersion.Platform == PlatformID.Win32NT ? new PipeSecurity() : null;
         // Only the current user and the Administrators group can open the pipe, and that is enough
         // for the elevated copy.
-        access.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
-        access.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
+        access?.AddAccessRule(new PipeAccessRule(WindowsIdentity.GetCurrent().User, PipeAccessRights.FullControl, AccessControlType.Allow));
+        access?.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
         Process process = null;
         using var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 4096, 4096, access);
         System.IO.StreamWriter writer = null;
         try
         {
-            process = Process.Start(new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName, "--guard-lan " + pipeName)
+            process = Process.Start(new ProcessStartInfo(System.Reflection.Assembly.GetEntryAssembly().Location, "--guard-lan " + pipeName)
             {
                 UseShellExecute = true, Verb = "runas", WindowStyle = ProcessWindowStyle.Hidden
             });

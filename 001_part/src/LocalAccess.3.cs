@@ -38,7 +38,7 @@ internal static partial class LocalAccess
             // duplicate.
             try { policy.Rules.Remove(name); }
             catch { }
-            dynamic rule = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+            dynamic rule = Microsoft.VisualBasic.Interaction.CreateObject("HNetCfg.FWRule");
             rule.Name = name;
             rule.Description = "Solo en la direccion de la red de envios de Print Studio. No cambia el router ni comparte Internet.";
             rule.Grouping = "Print Studio Pro - Recepcion local";

@@ -22,7 +22,7 @@ internal static partial class LocalAccess
             if (!FirewallReady()) throw new InvalidOperationException("No se confirmo la proteccion de la red de envios.");
             if (enabled)
             {
-                dynamic allow = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule"));
+                dynamic allow = Microsoft.VisualBasic.Interaction.CreateObject("HNetCfg.FWRule");
                 // Protocol 6 is TCP. Direction 1 and action 1 mean inbound and allow, and
                 // Int32.MaxValue covers every profile.
                 allow.Name = "Print Studio Pro - Recepcion local Editor privado"; allow.Description = "Editor HTTPS local, con vinculacion aprobada en la PC."; allow.Grouping = "Print Studio Pro - Recepcion local"; allow.Protocol = 6; allow.LocalPorts = "8767"; allow.LocalAddresses = "*"; allow.RemoteAddresses = "LocalSubnet"; allow.Interfaces = ((IEnumerable)DirectInterfaces()).Cast<object>().ToArray(); allow.Direction = 1; allow.Profiles = Int32.MaxValue; allow.Action = 1; allow.Enabled = true; p.Rules.Add(allow);

@@ -52,7 +52,7 @@ internal static partial class LocalAccess
     /// </summary>
     private static bool SharingEnabled()
     {
-        dynamic manager = Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.HNetShare"));
+        dynamic manager = Microsoft.VisualBasic.Interaction.CreateObject("HNetCfg.HNetShare");
         var direct = new HashSet<string>(NetworkInterface.GetAllNetworkInterfaces().Where(Direct).Select(n => n.Id.Trim('{', '}')), StringComparer.OrdinalIgnoreCase);
         foreach (var connection in manager.EnumEveryConnection)
         {
@@ -144,7 +144,7 @@ internal static partial class LocalAccess
             // Assigns the interface names to a new rule object, reads them back and sorts them.
             // before must equal the sorted readback element by element, so a dropped or altered
             // name fails the probe.
-            if (before.Length>0) { dynamic rule=Activator.CreateInstance(Type.GetTypeFromProgID("HNetCfg.FWRule")); rule.Interfaces=before.Cast<object>().ToArray(); System.Array after=rule.Interfaces; var actual=after.Cast<string>().OrderBy(n=>n).ToArray(); if(!before.SequenceEqual(actual)) throw new InvalidOperationException("Windows no confirmo las interfaces locales de envios."); }
+            if (before.Length>0) { dynamic rule=Microsoft.VisualBasic.Interaction.CreateObject("HNetCfg.FWRule"); rule.Interfaces=before.Cast<object>().ToArray(); System.Array after=rule.Interfaces; var actual=after.Cast<string>().OrderBy(n=>n).ToArray(); if(!before.SequenceEqual(actual)) throw new InvalidOperationException("Windows no confirmo las interfaces locales de envios."); }
             state = "disponible"; Emit(true); return 0;
         }
         // Exit code 0 means ready and 2 means not ready; an exception gives 1 through the catch.

@@ -69,8 +69,7 @@ internal static partial class LocalAccess {
     return NetworkInterface.GetAllNetworkInterfaces().Where(Direct).OrderBy(n => n.Name).Select(n => n.Name).ToArray();
   }
   static dynamic Policy() {
-    var type = Type.GetTypeFromProgID("HNetCfg.FwPolicy2");
-    return Activator.CreateInstance(type);
+    return Microsoft.VisualBasic.Interaction.CreateObject("HNetCfg.FwPolicy2");
   }
   static dynamic FindRule(dynamic policy, string name) {
     try { return policy.Rules.Item(name); }

@@ -115,7 +115,7 @@ internal class Setup : Form {
  }
  static void Shortcut(string path,string target){
   // WScript.Shell is bound late through dynamic, so no COM interop reference is needed.
-  Type shellType=Type.GetTypeFromProgID("WScript.Shell");dynamic shell=Activator.CreateInstance(shellType);dynamic link=shell.CreateShortcut(path);
+  dynamic shell=Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");dynamic link=shell.CreateShortcut(path);
   link.TargetPath=Path.Combine(target,"PrintStudioPro.exe");link.WorkingDirectory=target;link.IconLocation=link.TargetPath;link.Save();
  }
  static void MoveFolder(string source,string target){
