@@ -35,7 +35,7 @@ public class InstallTests {
   // The id of the first window whose title matches, once it shows; or, with shown false, once none does.
   static string Window(string title, bool shown = true) {
     for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(300)) {
-      var found = Xdotool("search --name \"" + title + "\"");
+      var found = Xdotool("search --onlyvisible --name \"" + title + "\"");
       if ((found != "") == shown) return found.Split('\n')[0];
     }
     throw new TimeoutException(title);
