@@ -26,12 +26,8 @@ public class InstallTests {
   }
   string TestError => File.ReadAllText(Path.Combine(home, "tmp/PrintStudioPro-setup-test-error.txt"));
 
-  static string Xdotool(string args) {
-    using var process = Process.Start(new ProcessStartInfo("xdotool", args) { RedirectStandardOutput = true, RedirectStandardError = true });
-    var output = process.StandardOutput.ReadToEnd();
-    process.WaitForExit();
-    return output.Trim();
-  }
+  static string Xdotool(string args) =>
+    string.Join("\n", Run(new ProcessStartInfo("xdotool", args) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true }).Lines);
   // The id of the first window whose title matches, once it shows; or, with shown false, once none does.
   static string Window(string title, bool shown = true) {
     for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(60); Thread.Sleep(300)) {
