@@ -51,7 +51,7 @@ public class InstallTests {
     Assert.Equal("print-studio-pro|29.6.2", File.ReadAllText(Path.Combine(folder, ".printstudio-install")));
     Assert.Equal(0, TestInstall(folder));
     Assert.True(File.Exists(Path.Combine(folder, "PrintStudioPro.exe")));
-    Assert.Single(Directory.GetDirectories(Path.Combine(home, "apps"), ".PrintStudioPro-previous-*"));
+    Assert.Equal(new[] { "PrintStudioPro" }, Directory.GetFileSystemEntries(Path.Combine(home, "apps")).Select(Path.GetFileName));
   }
 
   [Fact]

@@ -112,7 +112,7 @@ public class LocalAccessTests {
     foreach (var (ip, message) in new[] { ("10.77.0.3", "La direccion ya no pertenece a una conexion activa de esta PC."), ("203.0.113.5", "Selecciona una direccion IPv4 privada de esta PC.") }) {
       var refused = Programs.Run(ns.OwnerLan(home), "{\"ip\":\"" + ip + "\"}");
       Assert.Equal(1, refused.Code);
-      Assert.Contains(message, Json(refused.Lines.Single()).GetProperty("error").GetString());
+      Assert.Equal("{\"state\":\"error\",\"error\":\"" + message + "\"}", refused.Lines.Single());
     }
     Directory.CreateDirectory(Path.Combine(home, ".local/share/WindowsStandIn"));
     File.WriteAllText(Path.Combine(home, ".local/share/WindowsStandIn/firewall.json"), "{\"off\":[2]}");

@@ -162,7 +162,7 @@ internal static class LanAccess
         catch (Exception error)
         {
             // Run's wait step shows this line as its error message; a broken pipe is ignored here.
-            try { writer.WriteLine("error: " + error.Message); } catch { }
+            try { writer.WriteLine("error: " + error.Message.Replace('\r', ' ').Replace('\n', ' ')); } catch { }
             return 1;
         }
         finally
@@ -175,7 +175,7 @@ internal static class LanAccess
     {
         if (args.Length == 2 && args[0] == "--guard-lan") return Guard(args[1]);
         var data = Console.ReadLine();
-        Validate(data);
+        try { Validate(data); } catch (Exception error) { Console.WriteLine(Json.Serialize(new { state = "error", error = error.Message })); return 1; }
         var pipeName = "PrintStudioLan_" + Guid.NewGuid().ToString("N");
         var access = Environment.OSVersion.Platform == PlatformID.Win32NT ? new PipeSecurity() : null;
         // Only the current user and the Administrators group can open the pipe, and that is enough

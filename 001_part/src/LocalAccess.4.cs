@@ -22,6 +22,9 @@ internal static partial class LocalAccess
             if (!FirewallReady()) throw new InvalidOperationException("No se confirmo la proteccion de la red de envios.");
             if (enabled)
             {
+                // Removing by name first makes a repeated owner-on replace the rule rather than add a
+                // duplicate.
+                try { p.Rules.Remove("Print Studio Pro - Recepcion local Editor privado"); } catch { }
                 dynamic allow = Microsoft.VisualBasic.Interaction.CreateObject("HNetCfg.FWRule");
                 // Protocol 6 is TCP. Direction 1 and action 1 mean inbound and allow, and
                 // Int32.MaxValue covers every profile.

@@ -114,7 +114,7 @@ internal static partial class LocalAccess
                 // Newlines are replaced so the error stays one pipe line. HResult prints as 8
                 // unsigned hex digits, so -1 becomes FFFFFFFF. A write failure, such as a closed
                 // pipe, is swallowed.
-                try { writer.WriteLine("No se pudo " + phase + ": " + e.Message.Replace('\n', ' ') + " (" + e.HResult.ToString("X8") + ")"); }
+                try { writer.WriteLine("No se pudo " + phase + ": " + e.Message.Replace('\r', ' ').Replace('\n', ' ') + " (" + e.HResult.ToString("X8") + ")"); }
                 catch { }
                 return 1;
             }

@@ -91,7 +91,7 @@ internal class Setup : Form {
   if(!File.Exists(Path.Combine(staging,"PrintStudioPro.exe")))throw new Exception("El paquete no incluye el ejecutable.");
   File.WriteAllText(Path.Combine(staging,".printstudio-install"),Marker);
   // The existing install is renamed aside before staging takes its place. The renamed folder is
-  // left under its new name after success.
+  // deleted once the install has finished.
   if(Directory.Exists(target)){old=Path.Combine(parent,".PrintStudioPro-previous-"+Guid.NewGuid().ToString("N"));MoveFolder(target,old);}
   // If the swap fails and the target is gone, the previous folder is moved back before the error
   // is rethrown.
@@ -107,6 +107,7 @@ internal class Setup : Form {
     key.SetValue("UninstallString","\""+Path.Combine(target,"Desinstalar.exe")+"\"");key.SetValue("NoModify",1);key.SetValue("NoRepair",1);
    }
   }
+  if(old!=null)try{Directory.Delete(old,true);}catch{}
   }finally{
    // After a successful swap, staging no longer exists. This runs only when staging is left over,
    // and only for a folder with the expected name and parent.
