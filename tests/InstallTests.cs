@@ -20,7 +20,7 @@ public class InstallTests {
     return Process.Start(info);
   }
   int TestInstall(string folder) {
-    using var setup = Open(Exe("003_part", "Setup.exe"), "--test-install \"" + folder + "\"");
+    using var setup = Open(Exe("Setup", "Setup.exe"), "--test-install \"" + folder + "\"");
     Assert.True(setup.WaitForExit(60000));
     return setup.ExitCode;
   }
@@ -70,7 +70,7 @@ public class InstallTests {
 
   [Fact]
   public void SetupInstallsTheWebViewRuntimeAndTheProgramThenOpensIt() {
-    using var setup = Open(Exe("003_part", "Setup.exe"), "");
+    using var setup = Open(Exe("Setup", "Setup.exe"), "");
     Xdotool("mousemove --window " + Window("^Instalar Print Studio Pro$") + " 450 176 click 1");
     Answer("^Print Studio Pro$");
     Assert.True(File.Exists(Path.Combine(home, ".mono/registry/CurrentUser/software/microsoft/edgeupdate/clients/{f3017226-fe2a-4295-8bdf-00c3a9a7e4c5}/values.xml")));
@@ -104,7 +104,7 @@ public class InstallTests {
     Assert.Equal(0, TestInstall(other));
     Directory.CreateDirectory(Installed);
     foreach (var folder in new[] { other, Installed }) {
-      using var refused = Open(Exe("002_part", "Desinstalar.exe"), "--remove \"" + folder + "\"");
+      using var refused = Open(Exe("Desinstalar", "Desinstalar.exe"), "--remove \"" + folder + "\"");
       Answer("^No se pudo desinstalar$");
       Assert.True(refused.WaitForExit(60000));
       Assert.Equal(1, refused.ExitCode);

@@ -8,7 +8,7 @@ using System.Diagnostics;
 static class Programs {
   public static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
   public static string Exe(string part, string name) => Path.Combine(Root, part, "bin/Debug/net48", name);
-  public static string LocalAccess => Exe("001_part", "LocalAccess.exe");
+  public static string LocalAccess => Exe("LocalAccess", "LocalAccess.exe");
 
   public static string NewHome() {
     var home = Path.Combine(Path.GetTempPath(), "psp-test-" + Guid.NewGuid().ToString("N"));
