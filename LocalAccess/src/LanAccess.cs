@@ -86,7 +86,7 @@ internal static class LanAccess
     {
         return Microsoft.VisualBasic.Interaction.CreateObject("HNetCfg.FwPolicy2");
     }
-    private static void Enabled(dynamic policy)
+    private static void RequireFirewallEnabled(dynamic policy)
     {
         // All of the profile values 1, 2 and 4 must report the firewall on, both at creation and
         // at every status check.
@@ -95,7 +95,7 @@ internal static class LanAccess
     }
     private static bool Ready(dynamic policy, string name, Target target)
     {
-        Enabled(policy);
+        RequireFirewallEnabled(policy);
         // The rule is read back by name and every field set in Guard is compared, so an edited or
         // disabled rule is not ready.
         var rule = policy.Rules.Item(name);
@@ -127,7 +127,7 @@ internal static class LanAccess
         {
             // The elevated side repeats validation instead of relying on Run's check.
             var data = reader.ReadLine(); var target = Validate(data);
-            Enabled(policy);
+            RequireFirewallEnabled(policy);
             dynamic rule = Microsoft.VisualBasic.Interaction.CreateObject("HNetCfg.FWRule");
             rule.Name = name;
             rule.Description = "Editor privado HTTPS: una interfaz y direccion de esta PC, solo su subred. No modifica el router ni comparte Internet.";

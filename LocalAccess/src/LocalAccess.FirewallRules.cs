@@ -16,10 +16,10 @@ internal static partial class LocalAccess
     static void InstallFirewall()
     {
         phase = "identificar interfaces para la proteccion";
-        string[] addresses = DirectInterfaces();
+        string[] interfaces = DirectInterfaces();
         // With no interfaces the rules would have nothing to bind to, so install stops before the
         // policy is touched.
-        if (addresses.Length == 0) throw new InvalidOperationException("Windows no expone una interfaz Wi-Fi Direct. Comprueba el controlador Wi-Fi.");
+        if (interfaces.Length == 0) throw new InvalidOperationException("Windows no expone una interfaz Wi-Fi Direct. Comprueba el controlador Wi-Fi.");
 
         dynamic policy = Policy();
         // Removal failures are ignored so a rule that is absent never stops the install; this name
@@ -48,7 +48,7 @@ internal static partial class LocalAccess
             rule.LocalPorts = flow == "Entrada" ? "8766" : (flow == "Otros TCP" ? "1-8765,8767-65535" : "1-66,68-65535");
             rule.LocalAddresses = "*";
             phase = "limitar interfaces de " + flow;
-            rule.Interfaces = addresses.Cast<object>().ToArray();
+            rule.Interfaces = interfaces.Cast<object>().ToArray();
             rule.RemoteAddresses = flow == "Entrada" ? "LocalSubnet" : "*";
             rule.Direction = 1; // NET_FW_RULE_DIR_IN
             rule.Action = flow == "Entrada" ? 1 : 0; // NET_FW_ACTION_ALLOW for the receiving port, NET_FW_ACTION_BLOCK otherwise
