@@ -100,8 +100,7 @@ internal static class LanAccess
         // disabled rule is not ready.
         var rule = policy.Rules.Item(name);
         string addresses = rule.LocalAddresses;
-        bool enabled = rule.Enabled;
-        bool exact = enabled
+        bool exact = rule.Enabled
             && rule.Protocol == 6
             && rule.LocalPorts == "8767"
             && (addresses == target.Ip || addresses == target.Ip + "/255.255.255.255" || addresses == target.Ip + "/32")

@@ -18,7 +18,7 @@ internal static partial class LocalAccess
         if (interfaces.Length == 0) return false;
         dynamic policy = Policy();
         bool strictAddresses = false;
-        dynamic rule = FindRule(policy, "Print Studio Pro - Recepcion local Editor privado");
+        dynamic rule = FindRule(policy, RulePrefix + "Editor privado");
         if (rule != null)
         {
             // Protocol 6 is TCP, direction 1 is inbound, action 1 is allow, and int.MaxValue

@@ -166,10 +166,8 @@ internal static partial class LocalAccess
             return 0;
         }
         phase = "leer acceso";
-        string ssid, password;
         var access = ReadAccess();
-        ssid = access["ssid"];
-        password = access["password"];
+        string ssid = access["ssid"], password = access["password"];
         if (DirectInterfaces().Length==0) throw new InvalidOperationException("No se encontro la interfaz Wi-Fi Direct. Comprueba el controlador Wi-Fi.");
         state = "autorizando"; Emit(false);
         // publisher.Start is reached only after the guard is created and FirewallReady passes.

@@ -24,25 +24,25 @@ internal static partial class LocalAccess
             {
                 // Removing by name first makes a repeated owner-on replace the rule rather than add a
                 // duplicate.
-                try { policy.Rules.Remove("Print Studio Pro - Recepcion local Editor privado"); } catch { }
+                try { policy.Rules.Remove(RulePrefix + "Editor privado"); } catch { }
                 dynamic allow = Microsoft.VisualBasic.Interaction.CreateObject("HNetCfg.FWRule");
                 // Protocol 6 is TCP. Direction 1 and action 1 mean inbound and allow, and
                 // Int32.MaxValue covers every profile.
-                allow.Name = "Print Studio Pro - Recepcion local Editor privado"; allow.Description = "Editor HTTPS local, con vinculacion aprobada en la PC."; allow.Grouping = "Print Studio Pro - Recepcion local"; allow.Protocol = 6; allow.LocalPorts = "8767"; allow.LocalAddresses = "*"; allow.RemoteAddresses = "LocalSubnet"; allow.Interfaces = ((IEnumerable)DirectInterfaces()).Cast<object>().ToArray(); allow.Direction = 1; allow.Profiles = Int32.MaxValue; allow.Action = 1; allow.Enabled = true; policy.Rules.Add(allow);
+                allow.Name = RulePrefix + "Editor privado"; allow.Description = "Editor HTTPS local, con vinculacion aprobada en la PC."; allow.Grouping = "Print Studio Pro - Recepcion local"; allow.Protocol = 6; allow.LocalPorts = "8767"; allow.LocalAddresses = "*"; allow.RemoteAddresses = "LocalSubnet"; allow.Interfaces = DirectInterfaces().Cast<object>().ToArray(); allow.Direction = 1; allow.Profiles = Int32.MaxValue; allow.Action = 1; allow.Enabled = true; policy.Rules.Add(allow);
                 // The blocking rule now skips ports 8766 and 8767; the closed layout skips only
                 // 8766.
-                policy.Rules.Item("Print Studio Pro - Recepcion local Otros TCP").LocalPorts = "1-8765,8768-65535";
+                policy.Rules.Item(RulePrefix + "Otros TCP").LocalPorts = "1-8765,8768-65535";
             }
-            else { policy.Rules.Item("Print Studio Pro - Recepcion local Otros TCP").LocalPorts = "1-8765,8767-65535"; try { policy.Rules.Remove("Print Studio Pro - Recepcion local Editor privado"); } catch { } }
+            else { policy.Rules.Item(RulePrefix + "Otros TCP").LocalPorts = "1-8765,8767-65535"; try { policy.Rules.Remove(RulePrefix + "Editor privado"); } catch { } }
             if (!FirewallReady()) throw new InvalidOperationException("No se confirmo el permiso del editor privado.");
         }
         catch
         {
             // Each rollback step is guarded on its own, so one failing does not stop the other
             // before the rethrow.
-            try { policy.Rules.Item("Print Studio Pro - Recepcion local Otros TCP").LocalPorts = "1-8765,8767-65535"; }
+            try { policy.Rules.Item(RulePrefix + "Otros TCP").LocalPorts = "1-8765,8767-65535"; }
             catch { }
-            try { policy.Rules.Remove("Print Studio Pro - Recepcion local Editor privado"); } catch { }
+            try { policy.Rules.Remove(RulePrefix + "Editor privado"); } catch { }
             throw;
         }
     }
