@@ -5,8 +5,6 @@
  */
 using System;
 using System.Linq;
-using System.Linq.Expressions;
-using System.Net.NetworkInformation;
 
 internal static partial class LocalAccess
 {

@@ -7,14 +7,10 @@
  * "activo" and fewer than eight peers are held.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
-using System.Net.Sockets;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Security.AccessControl;
-using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using Windows.Devices.WiFiDirect;

@@ -6,10 +6,6 @@
  */
 using System;
 using System.Linq;
-using System.Web.Script.Serialization;
-using Windows.Devices.WiFiDirect;
-using Windows.Networking.Connectivity;
-using Windows.Security.Credentials;
 
 internal static partial class LocalAccess
 {

@@ -11,8 +11,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Security.Principal;
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Web.Script.Serialization;
 using Windows.Devices.WiFiDirect;
 using Windows.Foundation;

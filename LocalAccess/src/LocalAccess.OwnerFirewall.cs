@@ -4,12 +4,7 @@
  * layout on any error.
  */
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using Windows.Foundation;
 
 internal static partial class LocalAccess
 {

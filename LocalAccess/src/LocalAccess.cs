@@ -6,14 +6,10 @@
  * object, and FindRule queries it by rule name through dynamic binding.
  */
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Web.Script.Serialization;
-using Windows.Devices.WiFiDirect;
-using Windows.Foundation;
 using Windows.Networking.Connectivity;
 
 internal static partial class LocalAccess {

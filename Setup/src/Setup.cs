@@ -15,7 +15,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using Microsoft.CSharp.RuntimeBinder;
 using Microsoft.Win32;
 
 internal class Setup : Form {
