@@ -145,7 +145,7 @@ internal class Setup : Form {
    using(Process p=Process.Start(new ProcessStartInfo(temp,"/silent /install"){UseShellExecute=false,CreateNoWindow=true})) {
     // Waits 180000 ms, which is three minutes.
     if(!p.WaitForExit(180000))throw new Exception("WebView2 continúa instalándose. Espera a que termine antes de volver a abrir el instalador.");
-    // Code 3010 is accepted alongside 0, as the existing comment notes.
+    // Code 3010, success with a restart still pending, is accepted alongside 0.
     if(p.ExitCode!=0&&p.ExitCode!=3010)throw new Exception("No se pudo configurar WebView2 incluido (código "+p.ExitCode+"). Revisa las actualizaciones pendientes o restricciones de Windows y vuelve a instalar.");
    }
    // A success code alone is not trusted. The registry must also show the runtime.
