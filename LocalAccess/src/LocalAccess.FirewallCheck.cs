@@ -15,7 +15,7 @@ internal static partial class LocalAccess
         // once.
         if (interfaces.Length == 0) return false;
         dynamic policy = Policy();
-        bool strictAddresses = false;
+        bool editorOpen = false;
         dynamic rule = FindRule(policy, RulePrefix + "Editor privado");
         if (rule != null)
         {
@@ -25,7 +25,7 @@ internal static partial class LocalAccess
             // Sorting makes the comparison ignore the order the firewall reports names in.
             string[] actual = ((Array)rule.Interfaces).Cast<string>().OrderBy(n => n).ToArray();
             if (!interfaces.SequenceEqual(actual)) return false;
-            strictAddresses = true;
+            editorOpen = true;
         }
         // Profile values 1, 2 and 4 must each report the firewall on.
         foreach (int profile in new[] { 1, 2, 4 })
@@ -41,7 +41,7 @@ internal static partial class LocalAccess
                 int protocol = id == "Otros UDP" ? 17 : 6;
                 // The editor rule's port 8767 is left out of the TCP block range only when that
                 // rule exists; otherwise only 8766 is left out.
-                string ports = id == "Entrada" ? "8766" : id == "Otros TCP" ? (strictAddresses ? "1-8765,8768-65535" : "1-8765,8767-65535") : "1-66,68-65535";
+                string ports = id == "Entrada" ? "8766" : id == "Otros TCP" ? (editorOpen ? "1-8765,8768-65535" : "1-8765,8767-65535") : "1-66,68-65535";
                 if (!candidate.Enabled || candidate.LocalAddresses != "*" || candidate.Direction != 1 || candidate.Action != action || candidate.Protocol != protocol || candidate.LocalPorts != ports || candidate.Profiles != int.MaxValue) return false;
                 string[] actual = ((Array)candidate.Interfaces).Cast<string>().OrderBy(n => n).ToArray();
                 if (!interfaces.SequenceEqual(actual)) return false;
